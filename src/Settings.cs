@@ -1,0 +1,13 @@
+/*
+ * Plain settings holder with two read-write string properties, each null until assigned.
+ */
+using System.Web.Script.Serialization;
+
+/// <summary>
+/// Configuration
+/// </summary>
+public sealed class Settings
+{
+    public string ClientDirectory { get; set; }
+    public string SiteUrl { get; set; }
+}
