@@ -60,10 +60,10 @@ public static class Core {
     if(parts.Any(p=>p.StartsWith(".private",StringComparison.OrdinalIgnoreCase)||p.IndexOf("private-key",StringComparison.OrdinalIgnoreCase)>=0)||new[]{".bak",".dmp",".log",".tmp",".pdb",".zip",".7z",".rar"}.Contains(Path.GetExtension(path),StringComparer.OrdinalIgnoreCase))throw new Exception("Arquivo privado, temporario ou backup nao permitido.");
   }
   /// <summary>
-  /// Resolving with GetFullPath and then requiring the root plus a backslash as prefix catches any
+  /// Resolving with GetFullPath and then requiring the root plus a separator as prefix catches any
   /// path that lands outside the client folder.
   /// </summary>
-  public static string SafeTarget(string root,string relative){ValidatePath(relative);root=Path.GetFullPath(root).TrimEnd('\\');var target=Path.GetFullPath(Path.Combine(root,relative.Replace('/','\\')));if(!target.StartsWith(root+"\\",StringComparison.OrdinalIgnoreCase))throw new Exception("Caminho fora do cliente.");
+  public static string SafeTarget(string root,string relative){ValidatePath(relative);root=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);var target=Path.GetFullPath(Path.Combine(root,relative.Replace('/',Path.DirectorySeparatorChar)));if(!target.StartsWith(root+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new Exception("Caminho fora do cliente.");
     // Measured on the resolved path, so a deep root can fail here even though ValidatePath
     // accepted the 220-character relative part.
     if(target.Length>245)throw new Exception("O caminho do cliente e muito longo. Use uma pasta mais curta.");
@@ -187,7 +187,7 @@ public static class Core {
       // Restores a file that existed before from its hash-checked backup unless it already holds
       // the previous content; a file that was newly created is deleted only if it still holds the
       // new content.
-      if(u.existed){if(current!=u.previousHash){if(u.backup==null||!Regex.IsMatch(u.backup,"^[a-f0-9]{32}/[0-9]+\\.bin$"))throw new Exception("Backup invalido.");var source=Path.Combine(work,"backups",u.backup.Replace('/','\\'));if(!File.Exists(source)||Hash(source)!=u.previousHash)throw new Exception("Backup de recuperacao ausente ou corrompido.");AtomicCopy(source,target);}}
+      if(u.existed){if(current!=u.previousHash){if(u.backup==null||!Regex.IsMatch(u.backup,"^[a-f0-9]{32}/[0-9]+\\.bin$"))throw new Exception("Backup invalido.");var source=Path.Combine(work,"backups",u.backup.Replace('/',Path.DirectorySeparatorChar));if(!File.Exists(source)||Hash(source)!=u.previousHash)throw new Exception("Backup de recuperacao ausente ou corrompido.");AtomicCopy(source,target);}}
       else if(current==u.desiredHash)File.Delete(target);
     }File.Delete(path);
   }
