@@ -147,7 +147,7 @@ public class Launcher : Window
             // Core.Run blocks, so it goes through Task.Run; its progress callback arrives on that
             // worker thread and uses Dispatcher.Invoke because WPF controls may only be changed on
             // the UI thread. The key is an RSA public key in the .NET XML key format.
-            string version = await Task.Run(() => BrareLia.Core.Run(client, work, new BrareLia.HttpsTransport(), "<RSAKeyValue><Modulus>pFZC0Crr5R4mlUy9xWryoUaJyi51nvxvhB5ki83TRCvZCocRxa1cU4/Dp+zWM6cm0EALzwWpQztfirmu8hNGC1GMBj9TwYUJ3eF5f9GeoGm6Noz6ug0Za89acIMjBeiHGWtiZciNoGmQCbSSEo4gsG6/6AuCwIj7I4vHZD/ZNLzhkZPpkFPTslEL3IemVyeKYWuLFMOjPKigBUc3xMitSNVL4OBIIdj6QuKjvJCaprl8p3Klfb5W/NR/aJn++Ky+httnCpXnIju1S+X/8YNIScl/Cw/bCDqbm6ZTKV3zPpjHWSBW1Vxv611SASMieQEdWyojOYKDp+ZOdKcrHgDzyaXj8vhAyTBzH80yFtK+vSGGYBGUXusn5UJQqFCNkzDtnQZTeEkn2KQsQz4iIQ8L1xbmQ3/XCsKP4y5XIqjiUw53FvuPVA0xAJMGNQPkzCfXA4zh5p59xRBa3yCtTIGiHNQR5QeUt9HQsjuijcK/L+evH4+Uc8uHFzVmWtgOZial</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>", new Action<string, int>((text, value) => Dispatcher.Invoke(new Action(() => { updateMessage = text; status.Text = text; updateProgress.Value = value; }))), null, true));
+            string version = await Task.Run(() => BrareLia.Core.Run(client, work, new BrareLia.HttpsTransport(), BrareLia.UpdateProfile.PublicKey, new Action<string, int>((text, value) => Dispatcher.Invoke(new Action(() => { updateMessage = text; status.Text = text; updateProgress.Value = value; }))), null, true));
             // Reached only if Run returned without throwing; the returned string is shown as the
             // installed version.
             updateReady = true; updateMessage = "Cliente atualizado • " + version;
@@ -262,7 +262,7 @@ public class Launcher : Window
     void OpenSite(string anchor)
     {
         // Shell execution hands the URL to the default browser.
-        try { Process.Start(new ProcessStartInfo(Site + anchor) { UseShellExecute = true }); }
+        try { Process.Start(new ProcessStartInfo((string.IsNullOrWhiteSpace(settings.SiteUrl) ? Site : settings.SiteUrl) + anchor) { UseShellExecute = true }); }
         catch (Exception ex) { MessageBox.Show(this, "Não foi possível abrir o navegador: " + ex.Message); }
     }
 

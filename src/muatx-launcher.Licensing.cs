@@ -132,7 +132,7 @@ public static class Licensing
             if (!File.Exists(path)) return false;
             // The file size is checked before reading, matching Verify's 16 KiB code limit.
             if (new FileInfo(path).Length > 16 * 1024) return false;
-            return Verify(File.ReadAllText(path), @"<RSAKeyValue><Modulus>ttCzYgzh16bg6Qb/MsmeZ2Scdmgg3qIZwRLfru5boIX5HkdjB6u7TzBUJt2WIupa4IBWiegDk/rs9UiQpwb2QBtlhcV03Y7B2KbiTgbjU7DeIqIfF2LHF02m6yNQqQdMYnoM7OrTm7Nn+Po6TTNhkIXnKcdHYvmMy8d+DPMx/OhDehrfIbfEgJuKEiHUw2doeDaB90o5OKUl1+VEvZLZ9kdH5BpbrgQQ5bWgS86sfK4YWMVb2uuXonKC27UARtYZDV77hmUJa2lJ7p6P0LLnFfuACzlVfzT0AZbVPT/QWJPB9ym5T9LQVwbdpyxALidRlmeSzswUAqRp2xtkvyVXIQ==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>", "mu-brasaren", Hash(main), Now, out license, out error);
+            return Verify(File.ReadAllText(path), LicenseProfile.PublicKey, LicenseProfile.ServerId, Hash(main), Now, out license, out error);
         }
         catch
         {

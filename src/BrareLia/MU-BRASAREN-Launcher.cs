@@ -77,7 +77,7 @@ namespace BrareLia
             // This sets a process-wide ServicePointManager value, so it also applies to every
             // later request the process makes.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            var request = (HttpWebRequest)WebRequest.Create("https://updates.example/updates/" + relative);
+            var request = (HttpWebRequest)WebRequest.Create(UpdateProfile.BaseUrl + relative);
             // With redirects off, a 3xx reply is not followed and then fails the status check,
             // because only 200 passes.
             request.AllowAutoRedirect = false;
