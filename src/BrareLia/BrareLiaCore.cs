@@ -172,7 +172,8 @@ public static class Core {
         // treats the install as unfinished.
         AtomicBytes(receiptPath,Encoding.UTF8.GetBytes(Json.Serialize(new Receipt{sequence=manifest.sequence,version=manifest.version})));File.Delete(journal);
       }catch{Recover(root,work);throw;}
-      progress("Cliente atualizado • "+manifest.version,100);return manifest.version;
+      // The install is complete and the journal gone, so this run's backups are no longer needed.
+      Directory.Delete(backups,true);progress("Cliente atualizado • "+manifest.version,100);return manifest.version;
     }
   }
   /// <summary>
