@@ -1,8 +1,6 @@
 /*
  * Plain settings holder with two read-write string properties, each null until assigned.
  */
-using System.Web.Script.Serialization;
-
 /// <summary>
 /// Configuration
 /// </summary>

@@ -10,17 +10,9 @@ namespace BrareLia
 {
     using System;
     using System.IO;
-    using System.IO.Compression;
     using System.Net;
     using System.Net.Cache;
-    using System.Security.Cryptography;
-    using System.Security.Cryptography.X509Certificates;
-    using System.Security.Permissions;
-    using System.Security.Principal;
     using System.Text.RegularExpressions;
-    using System.Threading;
-    using System.Web.Script.Serialization;
-    using Microsoft.Win32;
 
     public sealed class Entry
     {
