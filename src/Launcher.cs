@@ -100,7 +100,7 @@ public class Launcher : Window
         string logoPath = Path.Combine(root, "assets", "logo-hd.png");
         // Each image is optional; a missing file leaves the element empty instead of failing
         // construction.
-        if (File.Exists(logoPath)) { var bmp = new BitmapImage(new Uri(logoPath)); logo.Source = bmp; }
+        if (File.Exists(logoPath)) logo.Source = new BitmapImage(new Uri(logoPath));
         string iconPath = Path.Combine(root, "assets", "logo.ico");
         if (File.Exists(iconPath)) Icon = new BitmapImage(new Uri(iconPath));
         var hero = (Image)ui.FindName("hero");
@@ -140,14 +140,13 @@ public class Launcher : Window
         updating = true; updateReady = false; updateMessage = "Conferindo atualizações..."; Refresh();
         try
         {
-            string client = root;
             // The second argument is null unless the install folder and a specific workspace
             // folder both exist, in which case that workspace path is passed instead.
-            string work = BrareLia.Core.WorkFor(client, Path.GetFullPath(client).TrimEnd(Path.DirectorySeparatorChar).Equals(@"C:\Users\DevUser\Desktop\player", StringComparison.OrdinalIgnoreCase) && Directory.Exists(@"E:\CalmeDexSpecialItems\workspace") ? @"E:\CalmeDexSpecialItems\workspace\diagnostics\player-update-cache" : null);
+            string work = Core.WorkFor(root, Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar).Equals(@"C:\Users\DevUser\Desktop\player", StringComparison.OrdinalIgnoreCase) && Directory.Exists(@"E:\CalmeDexSpecialItems\workspace") ? @"E:\CalmeDexSpecialItems\workspace\diagnostics\player-update-cache" : null);
             // Core.Run blocks, so it goes through Task.Run; its progress callback arrives on that
             // worker thread and uses Dispatcher.Invoke because WPF controls may only be changed on
             // the UI thread. The key is an RSA public key in the .NET XML key format.
-            string version = await Task.Run(() => BrareLia.Core.Run(client, work, new BrareLia.HttpsTransport(), BrareLia.UpdateProfile.PublicKey, new Action<string, int>((text, value) => Dispatcher.Invoke(new Action(() => { updateMessage = text; status.Text = text; updateProgress.Value = value; }))), null, true));
+            string version = await Task.Run(() => Core.Run(root, work, new HttpsTransport(), UpdateProfile.PublicKey, (text, value) => Dispatcher.Invoke(() => { updateMessage = text; status.Text = text; updateProgress.Value = value; }), null, true));
             // Reached only if Run returned without throwing; the returned string is shown as the
             // installed version.
             updateReady = true; updateMessage = "Cliente atualizado • " + version;
@@ -414,7 +413,7 @@ public class Launcher : Window
             var bitmap = new RenderTargetBitmap(1060, 640, 96, 96, PixelFormats.Pbgra32);
             // Only the content grid is rendered, so the image has no window frame; the grid's
             // background was set first so that pixels are not left transparent.
-            bitmap.Render((Visual)launcher.Content);
+            bitmap.Render(grid);
             var encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(bitmap));
             using (var output = File.Create(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "preview.png")))
