@@ -157,7 +157,7 @@ public static class Core {
       if(needed.Count==0){AtomicBytes(receiptPath,Encoding.UTF8.GetBytes(Json.Serialize(new Receipt{sequence=manifest.sequence,version=manifest.version})));progress("Cliente atualizado • "+manifest.version,100);return manifest.version;}
       // Backups need room for the current copy of each file about to be replaced; files that do
       // not exist yet count as zero.
-      var previousBytes=needed.Sum(e=>{var target=SafeTarget(root,e.path);return File.Exists(target)?(long)new FileInfo(target).Length:0;});
+      var previousBytes=needed.Sum(e=>{var target=SafeTarget(root,e.path);return File.Exists(target)?new FileInfo(target).Length:0;});
       if(drive.AvailableFreeSpace<previousBytes+64L*1024*1024)throw new Exception("Espaco insuficiente para preservar a versao anterior.");
       var op=Guid.NewGuid().ToString("N");var backups=Path.Combine(work,"backups",op);Directory.CreateDirectory(backups);var undo=new List<Undo>();
       // Each backup is rehashed against the original. The undo entry stores the backup as
